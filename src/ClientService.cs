@@ -33,14 +33,15 @@ namespace Sage.Sim.BootstrapClient.Service
             get
             {
                 int initialTimerInterval = DefaultTimerInterval;
-                // Missing or empty keeps the 30-minute default, an unparseable value also gives
-                // the default, and anything below 2000 is raised to it, e.g. "500" becomes 2000.
+                // The value is in seconds. Missing, empty or unparseable gives the 30-minute default,
+                // and anything below 2 seconds is raised to it, e.g. "1" becomes 2000 ms.
                 string value = ConfigurationSettings.AppSettings["UpdateInterval_seconds"];
                 
                 if (!String.IsNullOrEmpty(value))
                 {
                     if (Int32.TryParse(value, out initialTimerInterval))
                     {
+                        initialTimerInterval *= 1000;
                         if (initialTimerInterval < MinimumTimerInterval)
                         {
                             initialTimerInterval = MinimumTimerInterval;

@@ -47,7 +47,7 @@ namespace Sage.Sim.BootstrapClient.Tests
             {
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(_root, file));
             }
-            File.WriteAllText(Exe + ".config", Config("UpdateInterval_seconds", "2000", "UpdateFolder", "published", "InstallFolder", "installed"));
+            File.WriteAllText(Exe + ".config", Config("UpdateInterval_seconds", "2", "UpdateFolder", "published", "InstallFolder", "installed"));
         }
 
         [Fact]
@@ -164,8 +164,8 @@ namespace Sage.Sim.BootstrapClient.Tests
         [Theory]
         [InlineData(null, "1800000")]
         [InlineData("soon", "1800000")]
-        [InlineData("500", "2000")]
-        [InlineData("60000", "60000")]
+        [InlineData("1", "2000")]
+        [InlineData("60", "60000")]
         public void TimerInterval(string configured, string expected)
         {
             Assert.Equal(expected, InDomain(ReadTimerInterval, configured == null ? new string[0] : new[] { "UpdateInterval_seconds", configured }));
