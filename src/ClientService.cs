@@ -104,9 +104,9 @@ namespace Sage.Sim.BootstrapClient.Service
             //Make sure to disable stuff here to not waste resources.   
             if (_updatesTimer != null)
             {
-                // -1 is Timeout.Infinite; it disables both due time and period without disposing
-                // the timer, so OnStart can re-arm it.
-                _updatesTimer.Change(-1, -1);
+                // Disables both due time and period without disposing the timer, so OnStart can
+                // re-arm it.
+                _updatesTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
         
@@ -117,7 +117,7 @@ namespace Sage.Sim.BootstrapClient.Service
         private void ClientTimerCallback(object state)
         {
             // shut off the timer while we are moving files around
-            _updatesTimer.Change(-1, -1);
+            _updatesTimer.Change(Timeout.Infinite, Timeout.Infinite);
             
             string message;
             // Each step runs only if the previous one returned true, but every step's message is
