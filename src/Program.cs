@@ -89,7 +89,7 @@ namespace Sage.Sim.BootstrapClient.Service
 
         internal static bool StartService(string serviceName, out string result)
         {
-            bool flag = false;
+            bool success = false;
 
             ServiceController serviceController = new ServiceController(serviceName);
 
@@ -102,13 +102,13 @@ namespace Sage.Sim.BootstrapClient.Service
                 // seconds; this is caught and reported in result with false returned.
                 serviceController.WaitForStatus(ServiceControllerStatus.Running, ts);
                 result = "Success";
-                flag = true;
+                success = true;
             }
             catch (Exception ex)
             {
                 result = "Failed to start Sim1.5 ClientService: " + ex.Message;
             }
-            return flag;
+            return success;
         }
 
         internal static bool IsInstallCommand(string[] commandLineArgs)
@@ -125,7 +125,7 @@ namespace Sage.Sim.BootstrapClient.Service
 
         internal static bool Install(out string result)
         {
-            bool flag = false;
+            bool success = false;
 
             TransactedInstaller ti = new TransactedInstaller();
             ClientServiceInstaller mi = new ClientServiceInstaller();
@@ -141,14 +141,14 @@ namespace Sage.Sim.BootstrapClient.Service
                 // message then ends up in result.
                 ti.Install(new Hashtable());
                 result = "Success";
-                flag = true;
+                success = true;
             }
             catch (Exception ex)
             {
                 result = "Failed to install Sim Client Service: " + ex.Message;
             }
 
-            return flag;
+            return success;
         }
 
         internal static void Uninstall()
