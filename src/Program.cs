@@ -95,12 +95,10 @@ namespace Sage.Sim.BootstrapClient.Service
 
             try
             {
-                TimeSpan ts = TimeSpan.FromMilliseconds(2000);
-
                 serviceController.Start();
                 // WaitForStatus throws a TimeoutException if Running is not reached within 2
                 // seconds; this is caught and reported in result with false returned.
-                serviceController.WaitForStatus(ServiceControllerStatus.Running, ts);
+                serviceController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds(2000));
                 result = "Success";
                 success = true;
             }
@@ -128,8 +126,7 @@ namespace Sage.Sim.BootstrapClient.Service
             bool success = false;
 
             TransactedInstaller ti = new TransactedInstaller();
-            ClientServiceInstaller mi = new ClientServiceInstaller();
-            ti.Installers.Add(mi);
+            ti.Installers.Add(new ClientServiceInstaller());
             string[] commandLineArgs = new string[1];
             // Registers this executable itself as the service binary.
             commandLineArgs[0] = string.Format("/assemblypath={0}", Assembly.GetExecutingAssembly().Location);
@@ -154,8 +151,7 @@ namespace Sage.Sim.BootstrapClient.Service
         internal static void Uninstall()
         {
             TransactedInstaller ti = new TransactedInstaller();
-            ClientServiceInstaller mi = new ClientServiceInstaller();
-            ti.Installers.Add(mi);
+            ti.Installers.Add(new ClientServiceInstaller());
             string[] commandLineArgs = new string[1];
             commandLineArgs[0] = string.Format("/assemblypath={0}", Assembly.GetExecutingAssembly().Location);
             InstallContext context = new InstallContext(null, commandLineArgs);
