@@ -16,7 +16,7 @@ namespace Sage.Sim.BootstrapClient.Service
         /// <summary>
         /// Also the delay before the first update check after OnStart.
         /// </summary>
-        private const int MinimumTimerInterval = 2 * 1 * 1000; // time in milliseconds: 2 seconds
+        private const int MinimumTimerInterval = 2 * 1000; // time in milliseconds: 2 seconds
 
         private const string DefaultClientServiceName = "PridaTra";
         private const string DefaultDescription = "Manages installation and updates for Sage workstation applications";
